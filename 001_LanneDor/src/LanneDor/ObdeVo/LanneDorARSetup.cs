@@ -11,7 +11,7 @@ namespace LanneDor.ObdeVo
     /// </summary>
     public sealed class LanneDorARSetup : PXCacheExtension<ARSetup>
     {
-        public static bool IsActive() => PXAccess.GetCompanyName() == "TORRERO Sandbox";
+        public static bool IsActive() => PXAccess.GetCompanyName() == "CHT Sandbox";
         [PXDBBool, PXDefault(false), PXUIField(DisplayName = "LanneDor Sandbox Workflow Enabled")]
         public bool? UsrDPEnabled { get; set; }
         public abstract class usrDPEnabled : BqlBool.Field<usrDPEnabled> { }

@@ -12,7 +12,7 @@ namespace LanneDor.ObdeVo
 {
     public class LanneDorInvoiceEntry : PXGraphExtension<ARInvoiceEntry>
     {
-        const string Tenant = "TORRERO Sandbox";
+        const string Tenant = "CHT Sandbox";
         const string ApiPath = "/acumatica/ui/execute-reference";
         public PXFilter<LanneDorDialog> LanneDorOptions;
         public PXSelect<LanneDorPaymentRow> LanneDorPayments;
