@@ -41,7 +41,7 @@ namespace PX.Data
     public class PXException : Exception { public PXException(string message) : base(message) { } }
     public class PXBaseRedirectException : PXException
     {
-        public enum WindowMode { Same, NewWindow }
+        public enum WindowMode { NewWindow }
         public PXBaseRedirectException(string message) : base(message) { }
     }
     public class PXRedirectToUrlException : PXBaseRedirectException
@@ -51,9 +51,9 @@ namespace PX.Data
         public PXRedirectToUrlException(string url, WindowMode mode, string message) : base(message) { Url = url; Mode = mode; }
     }
 
-    public enum WebDialogResult { None, OK, Cancel, Yes, No }
-    public enum MessageButtons { OK, OKCancel, YesNo }
-    public enum PXCacheRights { Select, Update, Insert, Delete }
+    public enum WebDialogResult { OK, Cancel, Yes, No }
+    public enum MessageButtons { YesNo }
+    public enum PXCacheRights { Select, Update }
 
     public interface IBqlTable { }
     public interface IBqlTableSystemDataStorage { }
@@ -151,11 +151,15 @@ namespace PX.Data
         internal readonly Dictionary<object, object> Originals = new Dictionary<object, object>();
         internal readonly List<object> Changed = new List<object>();
         internal readonly Type[] Extensions;
+        /// <summary>Whether the DAC has a table: a PXDB field on it or on any of its extensions, active or not.</summary>
+        internal readonly bool Bound;
 
         internal PXCache(PXGraph graph, Type itemType)
         {
             Graph = graph; ItemType = itemType;
-            Extensions = PXGraph.ProgramTypes.Where(t => t.BaseType == typeof(PXCacheExtension<>).MakeGenericType(itemType) && PXGraph.Active(t)).ToArray();
+            var extensions = PXGraph.ProgramTypes.Where(t => t.BaseType == typeof(PXCacheExtension<>).MakeGenericType(itemType)).ToList();
+            Extensions = extensions.Where(PXGraph.Active).ToArray();
+            Bound = extensions.Append(itemType).SelectMany(t => t.GetProperties()).Any(f => f.GetCustomAttribute<PXDBFieldAttribute>() != null);
         }
         internal static string FieldName(Type field) => char.ToUpperInvariant(field.Name[0]) + field.Name.Substring(1);
         internal PropertyInfo Field(string name) => ItemType.GetProperty(name) ?? Extensions.Select(e => e.GetProperty(name)).FirstOrDefault(p => p != null);
@@ -197,7 +201,7 @@ namespace PX.Data
         {
             if (rows != null) return rows;
             if (Delegate != null) return rows = Delegate().Cast<object>().ToList();
-            if (PXDatabase.Columns(Cache).Any()) return rows = PXDatabase.Select(Cache);
+            if (Cache.Bound) return rows = PXDatabase.Select(Cache);
             return Cache.Current == null ? new List<object>() : new List<object> { Cache.Current };
         }
     }
@@ -283,10 +287,7 @@ namespace PX.Data
         public virtual void Configure(PXScreenConfiguration config) { }
     }
     public abstract class PXGraphExtension<TGraph> : PXGraphExtension where TGraph : PXGraph { public TGraph Base => (TGraph)Graph; }
-    public abstract class PXGraphExtension<TExt, TGraph> : PXGraphExtension<TGraph> where TGraph : PXGraph where TExt : PXGraphExtension<TGraph>
-    {
-        public TExt Base1 => Graph.GetExtension<TExt>();
-    }
+    public abstract class PXGraphExtension<TExt, TGraph> : PXGraphExtension<TGraph> where TGraph : PXGraph where TExt : PXGraphExtension<TGraph> { }
 
     public class PXGraph
     {
@@ -364,7 +365,7 @@ namespace PX.Data
         /// <summary>Saves: RowPersisting for each changed row of a table, then the rows are written.</summary>
         public void Persist()
         {
-            var caches = Caches.All.Where(c => PXDatabase.Columns(c).Any()).ToList();
+            var caches = Caches.All.Where(c => c.Bound).ToList();
             foreach (var cache in caches) foreach (var row in cache.Changed) cache.Raise(typeof(Events.RowPersisting<>), row);
             foreach (var cache in caches)
             {
