@@ -84,7 +84,7 @@ app.MapPost("/acumatica/invoices/{id:guid}", async (Guid id, HttpRequest request
         payment.PaymentStatus = decision == "approve" ? "paid" : "failed";
         // An approved payment is recorded in the ERP at once, so it is synced with its payment reference.
         if (decision == "approve") (payment.SyncState, payment.AcumaticaPaymentReference) = ("synced", "PMT" + (++references).ToString("000000"));
-        return Results.Text("Payment " + payment.PaymentStatus + ".");
+        return Results.Text("Payment " + payment.PaymentStatus + ".\n");
     }
 });
 
