@@ -72,9 +72,10 @@ static class Program
     {
         var doc = graph.Document.Current;
         Console.WriteLine($"Invoice {doc.RefNbr}: status {doc.Status}, {doc.CuryID} {doc.CuryDocBal:0.00}, released {doc.Released}");
-        var payments = lanneDor?.LanneDorPayments.Select();
-        var history = lanneDor?.LanneDorHistory.Select();
         if (lanneDor == null) { Console.WriteLine("LanneDor is not active in this company."); return; }
+        // Selecting the grids loads the status, so they are read before the status message is shown.
+        var payments = lanneDor.LanneDorPayments.Select();
+        var history = lanneDor.LanneDorHistory.Select();
         Console.WriteLine("LanneDor status: " + lanneDor.LanneDorStatus.Current?.Message);
         Console.WriteLine("Payments:");
         int n = 0;

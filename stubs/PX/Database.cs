@@ -56,13 +56,14 @@ namespace PX.Data
         internal static List<object> Select(PXCache cache)
         {
             var rows = new List<object>();
+            var columns = Columns(cache);
             Run("SELECT * FROM " + cache.ItemType.Name + " WHERE CompanyName = @p0", new object[] { PXAccess.GetCompanyName() }, command =>
             {
                 using (var reader = command.ExecuteReader())
                     while (reader.Read())
                     {
                         var row = (PXBqlTable)Activator.CreateInstance(cache.ItemType);
-                        foreach (var column in Columns(cache))
+                        foreach (var column in columns)
                             column.SetValue(cache.Owner(row, column), reader[column.Name] is DBNull ? null : reader[column.Name]);
                         rows.Add(row);
                         cache.Originals[row] = row.Copy();
