@@ -16,7 +16,7 @@ fi
 service mariadb start >/dev/null
 mariadb -e "DROP DATABASE IF EXISTS lannedor; CREATE DATABASE lannedor;
     CREATE USER IF NOT EXISTS lannedor@localhost IDENTIFIED BY 'lannedor'; GRANT ALL ON lannedor.* TO lannedor@localhost;"
-cat stubs/host.sql 001_LanneDor/sql/ARSetup.sql 002_LanneDorCloudAuthorization/sql/LanneDorUiRequest.sql | mariadb lannedor
+cat stubs/host.sql LanneDor/sql/ARSetup.sql LanneDorCloudAuthorization/sql/LanneDorUiRequest.sql | mariadb lannedor
 
 certs=/etc/lannedor
 if [ ! -f $certs/cert.pem ]; then
