@@ -138,7 +138,7 @@ namespace LanneDor.CloudAuthorization
             // roll back an authorization that was reported as created.
             if (PXTransactionScope.IsScoped) throw new PXException("LanneDor authorization cannot be created inside an active transaction. No payment was requested.");
             Guid requestId = Guid.NewGuid(); DateTime now = DateTime.UtcNow;
-            string text = ((JToken)payload).ToString(Newtonsoft.Json.Formatting.None);
+            string text = payload.ToString(Newtonsoft.Json.Formatting.None);
             // The limit matches the 10000-character Payload column; the compact serialization
             // keeps the stored text as short as possible.
             if (text.Length > 10000) throw new PXException("LanneDor request is too large.");
