@@ -33,13 +33,13 @@ namespace LanneDor.ObdeVo
             // Applies cache-wide visibility at startup, before any row is selected.
             Visibility(Base.Caches[typeof(ARSetup)], null);
         }
-        private void Visibility(PXCache c, ARSetup row)
+        private void Visibility(PXCache cache, ARSetup row)
         {
-            bool a = Admin();
-            PXUIFieldAttribute.SetVisible<LanneDorARSetup.usrDPEnabled>(c, row, a);
-            PXUIFieldAttribute.SetEnabled<LanneDorARSetup.usrDPEnabled>(c, row, a);
-            PXUIFieldAttribute.SetVisible<LanneDorARSetup.usrDPConnectionReference>(c, row, a);
-            PXUIFieldAttribute.SetEnabled<LanneDorARSetup.usrDPConnectionReference>(c, row, a);
+            bool admin = Admin();
+            PXUIFieldAttribute.SetVisible<LanneDorARSetup.usrDPEnabled>(cache, row, admin);
+            PXUIFieldAttribute.SetEnabled<LanneDorARSetup.usrDPEnabled>(cache, row, admin);
+            PXUIFieldAttribute.SetVisible<LanneDorARSetup.usrDPConnectionReference>(cache, row, admin);
+            PXUIFieldAttribute.SetEnabled<LanneDorARSetup.usrDPConnectionReference>(cache, row, admin);
         }
 
         protected virtual void _(Events.RowSelected<ARSetup> e)
